@@ -25,6 +25,8 @@ internal sealed partial class DiagnosticsClient : ILoggerProvider
 {
     private static readonly object StartLock = new();
     private const int BatchSize = 24;
+    private static readonly TimeSpan EmptyQueueWait = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan FailedSendWait = TimeSpan.FromSeconds(5);
     private static DiagnosticsClient? _instance;
     private readonly string _package;
     private readonly string _version;
@@ -192,6 +194,46 @@ internal sealed partial class DiagnosticsClient : ILoggerProvider
     {
         var captureDirectory = Directory.CreateDirectory(Path.Combine(_root, "native")).FullName;
         RegisterNativeCrashes(Path.GetFullPath(Path.Combine(captureDirectory, BuildState + ".bin")));
+    }
+    private static unsafe void RegisterNativeCrashes(string path)
+    {
+        var bytes = Encoding.UTF8.GetBytes(path + "\0");
+        fixed (byte* pointer = bytes)
+            if (RecordCrashes(pointer) != 0)
+                throw new IOException("Native crash capture could not open " + path);
+    }
+    private async Task SendLoopAsync()
+    {
+        try
+        {
+            RecoverNativeCrashes();
+            RemoveStaleTemporaryFiles();
+        }
+        catch (Exception) { }
+        while (true)
+        {
+            var wait = EmptyQueueWait;
+            try
+            {
+                var (files, items) = ReadBatch();
+                if (files.Length > 0)
+                {
+                    if (items.Length > 0)
+                    {
+                        using var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(items, DiagnosticsJson.Default.DiagnosticItemArray));
+                        content.Headers.ContentType = new("application/json");
+                        using var response = await _http.PostAsync(_endpoint, content);
+                        response.EnsureSuccessStatusCode();
+                    }
+                    foreach (var file in files)
+                        TryDelete(file.FullName);
+                    continue;
+                }
+            }
+            // A refused batch, a network error or a time-out keeps the files for the next try.
+            catch (Exception) { wait = FailedSendWait; }
+            await Task.Delay(wait);
+        }
     }
     private void RecoverNativeCrashes()
     {
