@@ -135,8 +135,10 @@ internal sealed class Stage : IDisposable
     public void Dispose()
     {
         foreach (var process in _processes)
-            if (!process.HasExited)
-                process.Kill(true);
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
         Directory.Delete(_folder, true);
     }
 }
