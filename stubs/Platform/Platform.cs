@@ -18,7 +18,7 @@ namespace Microsoft.Maui.ApplicationModel
 
 namespace Microsoft.Maui.Devices
 {
-    public enum DeviceType { Unknown, Physical, Virtual }
+    public enum DeviceType { Physical, Virtual }
 
     public sealed class DeviceInfo
     {
