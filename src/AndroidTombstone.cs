@@ -23,43 +23,43 @@ internal static class AndroidTombstone
         }
         // GetBuffer may be longer than the written data, so the span is cut to Length.
         var top = new Proto(input.GetBuffer().AsSpan(0, (int)input.Length));
-        string arch = "arm"; string? apex = null; ulong crashTid = 0;
+        string arch = "arm"; string? guestArch = null; ulong crashTid = 0;
         while (top.Next(out ulong tag, out ulong num, out _))
         {
             if (tag == 1) arch = Architecture(num);
             if (tag == 6) crashTid = num; // tombstone_proto.proto: crash_tid
-            if (tag == 24) apex = Architecture(num);
+            if (tag == 24) guestArch = Architecture(num);
         }
         // A zero crash_tid, including the case where the field is absent, gives no thread to
         // match, so nothing is returned.
         if (crashTid == 0) return null;
         // A second pass is needed because crash_tid may appear after the thread fields; the first
-        // pass only collects arch, apex arch and crash_tid.
+        // pass only collects arch, guest arch and crash_tid.
         top = new Proto(input.GetBuffer().AsSpan(0, (int)input.Length));
-        NativeCrashFrame[]? crash = null, apexCrash = null;
-        while (top.Next(out ulong field, out _, out var thread))
+        NativeCrashFrame[]? crash = null, guestCrash = null;
+        while (top.Next(out ulong field, out _, out var entry))
         {
-            // Threads (16) and APEX threads (25) share Thread's body; never combine
-            // frames across either message type or across architectures.
+            // Threads (16) and guest threads (25) are map entries of id and Thread; never combine
+            // frames across either map or across architectures.
             if (field == 16 || field == 25)
             {
-                var th = new Proto(thread);
-                ulong tid = 0; ReadOnlySpan<byte> arr = default;
+                var th = new Proto(entry);
+                ulong tid = 0; ReadOnlySpan<byte> thread = default;
                 while (th.Next(out ulong f, out ulong n, out var v))
                 {
-                    if (f == 1) tid = n;                  // Thread.id
-                    if (f == 2) arr = v;                  // Thread.frames
+                    if (f == 1) tid = n;                  // map key: the thread id
+                    if (f == 2) thread = v;               // map value: the Thread
                 }
                 if (tid == crashTid)
                 {
-                    if (field == 16) crash = ReadThread(arr, arch);
-                    else if (apex != null) apexCrash = ReadThread(arr, apex);
+                    if (field == 16) crash = ReadThread(thread, arch);
+                    else if (guestArch != null) guestCrash = ReadThread(thread, guestArch);
                 }
             }
         }
-        // Frames from the main thread list win; APEX frames are used only when that list gave
+        // Frames from the main thread list win; guest frames are used only when that list gave
         // none.
-        return crash is { Length: > 0 } ? crash : apexCrash; // never blend frames from different architectures
+        return crash is { Length: > 0 } ? crash : guestCrash; // never blend frames from different architectures
     }
 
     private static NativeCrashFrame[]? ReadThread(ReadOnlySpan<byte> thread, string arch)
@@ -70,7 +70,7 @@ internal static class AndroidTombstone
         while (frames.Count < 48 && th.Next(out var f, out _, out var v))
         {
             if (f != 4) continue;
-            var fr = new Proto(v); ulong pc = 0; string? module = null, file = null, symbol = null;
+            var fr = new Proto(v); ulong pc = 0; string? module = null, buildId = null, symbol = null;
             while (fr.Next(out var ff, out var n, out var bytes))
             {
                 if (ff == 1) pc = n;
@@ -85,10 +85,10 @@ internal static class AndroidTombstone
                 else if (ff == 8 && bytes.Length is >= 8 and <= 128 && bytes.Length % 2 == 0)
                 {
                     string id = Encoding.ASCII.GetString(bytes);
-                    if (id.All(Uri.IsHexDigit)) file = id;
+                    if (id.All(Uri.IsHexDigit)) buildId = id;
                 }
             }
-            frames.Add(new NativeCrashFrame("elf", arch, module ?? "unknown", file, pc, symbol));
+            frames.Add(new NativeCrashFrame("elf", arch, module ?? "unknown", buildId, pc, symbol));
         }
         return frames.Count == 0 ? null : frames.ToArray();
     }
