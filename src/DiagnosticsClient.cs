@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Linq;
-using System.Buffers;
 using System.Buffers.Binary;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -305,9 +301,9 @@ internal sealed partial class DiagnosticsClient : ILoggerProvider
             }
             else
             {
-                var high = BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(24));
-                var low = BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(32));
-                stack += $"\nPC 0x{high:x} LR 0x{low:x}";
+                var pc = BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(24));
+                var lr = BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(32));
+                stack += $"\nPC 0x{pc:x} LR 0x{lr:x}";
             }
             // The capture file is deleted only after the queue accepted the crash, so a full queue
             // leaves it for a later recovery pass.
@@ -499,7 +495,7 @@ internal sealed partial class DiagnosticsClient : ILoggerProvider
     /// <summary>
     /// Only the "MelneVex.Mobile" category is recorded; other loggers are created but disabled.
     /// </summary>
-    public ILogger CreateLogger(string categoryName) => new AppLogger(this, categoryName == "MelneVex.Mobile");
+    public ILogger CreateLogger(string categoryName) => new AppLogger(this, categoryName == HubDiagnostics.LogCategory);
 
     private sealed class AppLogger(DiagnosticsClient diagnostics, bool enabled) : ILogger
     {

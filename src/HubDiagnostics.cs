@@ -32,7 +32,7 @@ public static class HubDiagnostics
 
         // Rejects relative or non-HTTPS addresses and any credentials, query or fragment before
         // anything starts.
-        if (endpoint.IsAbsoluteUri != true ||
+        if (!endpoint.IsAbsoluteUri ||
             endpoint.Scheme != Uri.UriSchemeHttps ||
             endpoint.UserInfo.Length != 0 ||
             endpoint.Query.Length != 0 ||
