@@ -1,9 +1,10 @@
-namespace MelneVex.Diagnostics
+using System.Text.Json.Serialization;
+
+namespace MelneVex.Diagnostics;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DiagnosticItem))]
+[JsonSerializable(typeof(DiagnosticItem[]))]
+internal sealed partial class DiagnosticsJson : JsonSerializerContext
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase)]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::MelneVex.Diagnostics.DiagnosticItem))]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::MelneVex.Diagnostics.DiagnosticItem[]))]
-    internal sealed partial class DiagnosticsJson : global::System.Text.Json.Serialization.JsonSerializerContext
-    {
-    }
 }
