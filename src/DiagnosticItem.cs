@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using Microsoft.Extensions.Logging;
-
 namespace MelneVex.Diagnostics;
 
 /// <summary>
