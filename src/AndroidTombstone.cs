@@ -43,9 +43,9 @@ internal static class AndroidTombstone
             // frames across either map or across architectures.
             if (field == 16 || field == 25)
             {
-                var th = new Proto(entry);
+                var pair = new Proto(entry);
                 ulong tid = 0; ReadOnlySpan<byte> thread = default;
-                while (th.Next(out ulong f, out ulong n, out var v))
+                while (pair.Next(out ulong f, out ulong n, out var v))
                 {
                     if (f == 1) tid = n;                  // map key: the thread id
                     if (f == 2) thread = v;               // map value: the Thread
